@@ -93,7 +93,7 @@ public class Program
         // Specify what the handler should do with the parsed command line values.
         rootCommand.Handler = CommandHandler.Create((CommandLineArgs args) =>
         {
-            if (args.IrData != null)
+            if (args.IrData?.Length > 0)
             {
                 // We need special handling for IR data, since the same option may be used to specify
                 // multiple values. So start by getting the existing value of the setting and add

@@ -18,13 +18,13 @@ namespace ObvaRo.GalroRix.Controllers
         [HttpGet("settings")]
         public IEnumerable<SettingModel> GetSettings()
         {
-            return SettingsList.Instance.AllSettings.Values.Select(SettingModel.FromSettingValue);
+            return Settings.Settings.Instance.AllSettings.Values.Select(SettingModel.FromSettingValue);
         }
         
         [HttpGet("logsettings")]
         public IList<object> GetLogSettings()
         {
-            return SettingsList.Instance.LogSettings;
+            return Settings.Settings.Instance.LogSettings;
         }
 
         [HttpGet("log")]

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.AspNetCore.Mvc;
-using ObvaRo.Predefined;
 using ObvaRo.Util;
 using ObvaRo.Util.Serialization;
 using ObvaRo.GalroRix.Core;

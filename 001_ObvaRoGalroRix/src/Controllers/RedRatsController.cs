@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using ObvaRo.IO.Lan;
+using ConnectionInfo = ObvaRo.GalroRix.Core.ConnectionInfo;
 using ObvaRo.ObvaRo4.StreamIO;
 using ObvaRo.ObvaRo4.StreamIO.IP;
 using ObvaRo.GalroRix.Controllers.Models;
@@ -128,7 +128,7 @@ namespace ObvaRo.GalroRix.Controllers
                     throw new Exception($"Unable to parse gateway address '{gateway}'");
                 }
 
-                networkInfo.IpAssignment = NetworkInfo.AddressAssignEnum.Static;
+                networkInfo.IpAssignment = NetworkInfo.AddressAssignEnum.STATIC;
                 networkInfo.IpAddress = outIpAddress;
                 networkInfo.SubnetMask = outNetmask;
                 networkInfo.GatewayAddress = outGateway;
@@ -137,7 +137,7 @@ namespace ObvaRo.GalroRix.Controllers
             {
                 // With DHCP, the given addresses are ignored and the current values are left as
                 // they are.
-                networkInfo.IpAssignment = NetworkInfo.AddressAssignEnum.Dhcp;
+                networkInfo.IpAssignment = NetworkInfo.AddressAssignEnum.DHCP;
             }
 
             await rrHubController.SetNetworkConfigAsync(command, networkInfo);

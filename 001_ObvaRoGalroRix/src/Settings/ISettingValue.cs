@@ -11,7 +11,7 @@ namespace ObvaRo.GalroRix.Settings
         /// <summary>
         /// Name of the setting. 
         /// </summary>
-        public SettingNameEnum Name { get; }
+        public Settings.SettingNameEnum Name { get; }
        
         /// <summary>
         /// Description of the setting. 
@@ -21,13 +21,13 @@ namespace ObvaRo.GalroRix.Settings
         /// <summary>
         /// Category of the setting.
         /// </summary>
-        public SettingCategoryEnum Category { get; }
+        public Settings.SettingCategoryEnum Category { get; }
    
         /// <summary>
         /// Source of the setting - did it came from a command line argument or config file. 
         /// <para>Can also be read and set in order to enable retrieving the setting value when the setting is of generalized type (e.g. when iterating a list of ISettingValue). </para>
         /// </summary>
-        public SettingSource Source { get; set; }
+        public Settings.SettingSource Source { get; set; }
 
         /// <summary>
         /// Type of the setting.

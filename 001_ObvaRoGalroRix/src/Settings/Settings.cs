@@ -208,7 +208,7 @@ public class Settings
             }
             // Only entries that pass IsLocationInfo are built here. A malformed IP address or
             // serial number throws instead of being skipped.
-            var retVal = dummyUnits.Where(rrInfo => LocationInfo.IsLocationInfo(StrUtils.StrToMacAddrBytes(rrInfo.MacAddress), rrInfo.RrType))
+            var retVal = dummyUnits.Where(rrInfo => LocationInfo.IsLocationInfo(IpUtils.StrToMacAddrBytes(rrInfo.MacAddress), rrInfo.RrType))
                 .Select(rrInfo => new DummyObvaRo4LocationInfo(
                     IpUtils.StrToMacAddrBytes(rrInfo.MacAddress),
                     System.Net.IPAddress.Parse(rrInfo.IpAddress),

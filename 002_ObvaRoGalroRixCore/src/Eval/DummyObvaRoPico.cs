@@ -42,12 +42,12 @@ namespace ObvaRo.GalroRix.Core.Eval {
         /// </summary>
         public void Connect() {
             connected = true;
-            ConnStateChanged?.Invoke(this, new ConnStateChangedEventArgs(ConnectionStatus.CONNECTED));
+            ConnStateChanged?.Invoke(this, new ConnStateChangedEventArgs(ConnectionStatus.Connected));
         }
 
         public void Disconnect() {
             connected = false;
-            ConnStateChanged?.Invoke(this, new ConnStateChangedEventArgs(ConnectionStatus.DISCONNECTED));
+            ConnStateChanged?.Invoke(this, new ConnStateChangedEventArgs(ConnectionStatus.Disconnected));
         }
 
         /// <summary>

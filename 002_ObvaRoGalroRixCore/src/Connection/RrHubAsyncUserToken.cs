@@ -1,0 +1,28 @@
+using System.Net.Sockets;
+
+namespace ObvaRo.GalroRix.Connection
+{
+	/// <summary>
+	/// The state of one client connection: the message coming in and the reply going out.
+	/// </summary>
+	public class RrHubAsyncUserToken
+	{
+		public Socket Socket
+		{ get; set; }
+
+		public List<byte> InMessage
+		{ get; } = new List<byte>();
+
+		public byte[] OutMessage
+		{ get; set; }
+
+		public int BytesSent
+		{ get; set; }
+
+		/// <summary>
+		/// Whether a receive is outstanding, so that a second reply to the same message does not
+		/// start another one.
+		/// </summary>
+		internal bool Receiving;
+	}
+}
