@@ -134,9 +134,9 @@ namespace ObvaRo.Util.Serialization
 	public static class Serializer
 	{
 		/// <summary>
-		/// Data blocks in the XML file may hold at most this many lengths.
+		/// Data blocks in signal files may hold at most this many lengths (one hex digit indexes 16).
 		/// </summary>
-		private const int XmlMaxLengths = 16;
+		private const int FileMaxLengths = 16;
 
 		private static readonly JsonSerializerOptions jsonOptions = new JsonSerializerOptions
 		{
@@ -196,9 +196,7 @@ namespace ObvaRo.Util.Serialization
 					string data = RequiredAttribute(file, signalElement, "Data");
 					try
 					{
-						ModulatedSignal signal = ObvaRo4XPort.DataBlockToModulatedSignal(data, XmlMaxLengths);
-						signal.Name = name;
-						device.AddSignal(signal, false);
+						AddSignalFromDataBlock(device, name, data);
 					}
 					catch (Exception ex) when (ex is FormatException || ex is ArgumentException)
 					{
@@ -292,6 +290,16 @@ namespace ObvaRo.Util.Serialization
 			return signal;
 		}
 
+		/// <summary>
+		/// Adds the named signal of a data block read from a signal file to the device.
+		/// </summary>
+		internal static void AddSignalFromDataBlock(AVDevice device, string name, string data)
+		{
+			ModulatedSignal signal = ObvaRo4XPort.DataBlockToModulatedSignal(data, FileMaxLengths);
+			signal.Name = name;
+			device.AddSignal(signal, false);
+		}
+
 		private static string RequiredAttribute(string file, XElement element, string name)
 		{
 			string value = element.Attribute(name)?.Value;
@@ -330,11 +338,6 @@ namespace ObvaRo.Util.Serialization
 
 	public static class FileUtils
 	{
-		/// <summary>
-		/// Data blocks in a text file may hold at most this many lengths (one hex digit indexes 16).
-		/// </summary>
-		private const int TextMaxLengths = 16;
-
 		/// <summary>
 		/// Reads one device from a text file: the first line that is not blank or a '#' comment is
 		/// "Device &lt;name&gt;", then each line is "&lt;signal name&gt; &lt;data block&gt;" (the name
@@ -380,9 +383,7 @@ namespace ObvaRo.Util.Serialization
 				string data = line.Substring(split + 1);
 				try
 				{
-					ModulatedSignal signal = ObvaRo4XPort.DataBlockToModulatedSignal(data, TextMaxLengths);
-					signal.Name = name;
-					device.AddSignal(signal, false);
+					Serializer.AddSignalFromDataBlock(device, name, data);
 				}
 				catch (Exception ex) when (ex is FormatException || ex is ArgumentException)
 				{
