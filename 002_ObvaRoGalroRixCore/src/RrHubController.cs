@@ -634,9 +634,8 @@ namespace ObvaRo.GalroRix.Core
             }
             logger.Trace("Waiting {0}s for network interface at {1} to restart...", RESTART_DELAY, command.ObvaRoId);
             await Task.Delay(RESTART_DELAY*1000)
-                .ContinueWith(_=> ConnectionManager.GetConnectionInfo(command).GetObvaRo())
-                .ContinueWith(_=> command.ProcessReturn.Invoke(okMessage, command.SocketAsyncEventArgs));
-            return okMessage; //because the response belongs to a different thread (in ObvaRo3Service).
+                .ContinueWith(_=> ConnectionManager.GetConnectionInfo(command).GetObvaRo());
+            return okMessage;
         }
 
         private ReturnMessage RaiseError(Command command, GetObvaRoFailedException gex)

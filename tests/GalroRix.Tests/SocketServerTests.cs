@@ -16,6 +16,14 @@ namespace GalroRix.Tests
 			Assert.Equal("RRPico-31007 [Connected]", client.Send("hubQuery=\"list connections\""));
 		}
 
+		[Fact]
+		public void ResetNicAnswersOnceOnItsConnection()
+		{
+			using var client = runner.Connect();
+			Assert.Equal("OK", client.Send("hardwareQuery=\"reset nic\" ip=\"127.0.0.2\""));
+			Assert.Equal("GalroRix (1.00)", client.Send("hubQuery=\"hub version\""));
+		}
+
 		[Theory]
 		[InlineData("", "No command given.")]
 		[InlineData("name='RRPico-31007' dataset='TV' signal='Power'", "Command not in correct format.")]
