@@ -115,6 +115,8 @@ namespace ObvaRo.GalroRix.Core
 			{
 				if (b == 10) // LF = end of client message
 				{
+					// Bytes after the LF begin the next message.
+					userToken.Pending = data[(Array.IndexOf(data, (byte)10) + 1)..];
 					return true;
 				}
 				userToken.InMessage.Add(b);

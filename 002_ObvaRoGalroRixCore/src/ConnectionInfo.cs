@@ -80,7 +80,7 @@ namespace ObvaRo.GalroRix.Core
 			{
 				return false;
 			}
-			else if (newNetworkInfo.IpAssignment == NetworkInfo.AddressAssignEnum.DHCP &&
+			else if (newNetworkInfo.IpAssignment == NetworkInfo.AddressAssignEnum.STATIC &&
 					oldNetworkInfo.IpAddress.Equals(newNetworkInfo.IpAddress) &&
 					oldNetworkInfo.GatewayAddress.Equals(newNetworkInfo.GatewayAddress))
 			{
@@ -241,8 +241,8 @@ namespace ObvaRo.GalroRix.Core
 					}
 				}
 				connectedObvaro = iObvaRo3;
+				return connectedObvaro;
 			}
-			return connectedObvaro;
 		}
 
 		private void Rr4ConnStateChanged(object sender, EventArgs e)

@@ -592,12 +592,16 @@ namespace ObvaRo.GalroRix.Core
         private ReturnMessage OutputSignalSync(IObvaRo4 rr4, Command command, IRPacket signal)
         {
             rr4.LockRR4();
-            rr4.SetAllIROutputsEnabled(false);
-            var opList = new OutputList();
-            opList.AddRange(command.Outputs);
-            rr4.EnabledIROutputs = opList;
-            rr4.OutputModulatedSignal(signal);
-            rr4.ReleaseRR4();
+            try{
+                rr4.SetAllIROutputsEnabled(false);
+                var opList = new OutputList();
+                opList.AddRange(command.Outputs);
+                rr4.EnabledIROutputs = opList;
+                rr4.OutputModulatedSignal(signal);
+            }
+            finally{
+                rr4.ReleaseRR4();
+            }
             return okMessage;
         }
         

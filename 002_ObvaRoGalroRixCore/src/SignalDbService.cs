@@ -30,6 +30,8 @@ namespace ObvaRo.GalroRix.Core
                         if(signalDb!=null) logger.Debug("All previous IR signal data has been cleared."); //to avoid adding the line if nothing existed before.
                         signalDb = loadedData;
                     }
+                }else if(signalDb==null){ //Nothing loaded yet, so there is nothing to merge into.
+                    signalDb = loadedData;
                 }else{
                     signalLoader.MergeSignalDatabases(signalDb, loadedData, true);
                 }

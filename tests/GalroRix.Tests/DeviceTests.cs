@@ -1,7 +1,9 @@
+using System.Net;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
 using ObvaRo.GalroRix.Controllers;
 using ObvaRo.GalroRix.Http;
+using ObvaRo.ObvaRo4.StreamIO.IP;
 using Xunit;
 
 namespace GalroRix.Tests
@@ -116,6 +118,9 @@ namespace GalroRix.Tests
 			Assert.Equal(205, Assert.IsType<StatusCodeResult>(result).StatusCode);
 			Assert.Equal("{\"ipAssignment\":\"STATIC\",\"ipAddress\":\"127.0.0.9\",\"subnetMask\":\"255.255.0.0\",\"gateway\":\"127.0.0.1\",\"macAddress\":\"00:19:A2:00:10:01\"}", Json(await controller.GetNetworkInfoAsync("127.0.0.2")).GetRawText());
 			Assert.Contains("at 127.0.0.9 [", runner.Send("hubQuery=\"list redrats\""));
+			// The same static settings again are not set, as setting them resets the device.
+			var same = new NetworkInfo { IpAssignment = NetworkInfo.AddressAssignEnum.STATIC, IpAddress = IPAddress.Parse("127.0.0.9"), SubnetMask = IPAddress.Parse("255.255.0.0"), GatewayAddress = IPAddress.Parse("127.0.0.1") };
+			Assert.False(runner.Hub.RedRats.First(c => c.HasNetworkInterface).SetNetworkInfo(same));
 			await Assert.ThrowsAsync<Exception>(() => controller.SetNetworkInfoAsync("127.0.0.2", false, "127.0.0.300", "255.255.0.0", "127.0.0.1"));
 			Assert.Equal(403, Assert.IsType<StatusCodeResult>(await controller.SetNetworkInfoAsync("RRPico-31007", false, "127.0.0.9", "255.255.0.0", "127.0.0.1")).StatusCode);
 		}

@@ -61,6 +61,10 @@ namespace GalroRix.Tests
 			Assert.Equal("Missing file parameter", client.Send("hubQuery=\"load ir-file\""));
 			Assert.Equal($"Ignoring signal database file: {Write("dvd.json", "{}")}", client.Send($"hubQuery=\"load ir-file\" file=\"{Path.Combine(dir, "dvd.json")}\""));
 			Assert.Equal("Radio", client.Send("hubQuery=\"list datasets\""));
+			// Added when nothing has been loaded yet
+			var signals = new SignalDbService();
+			signals.LoadSignalsFromFile(Path.Combine(dir, "radio.txt"), false);
+			Assert.Equal(new[] { "Radio" }, signals.GetDeviceNames());
 		}
 
 		[Fact]

@@ -17,6 +17,16 @@ namespace GalroRix.Tests
 		}
 
 		[Fact]
+		public void CommandsSentTogetherAreEachAnswered()
+		{
+			using var client = runner.Connect();
+			// Two commands in one write. Each Send reads the next reply, so the second reads the reply
+			// to the second command of the first write.
+			Assert.Equal("GalroRix (1.00)", client.Send("hubQuery=\"hub version\"\nhubQuery=\"list datasets\""));
+			Assert.Equal("TV\nSetTopBox", client.Send("hubQuery=\"hub version\""));
+		}
+
+		[Fact]
 		public void ResetNicAnswersOnceOnItsConnection()
 		{
 			using var client = runner.Connect();

@@ -99,15 +99,17 @@ namespace ObvaRo.GalroRix.Controllers
 
             var connInfo = GetConnInfoOrThrow(command);
 
-            // Settings are read before the interface check, then changed in place so unchanged
-            // fields keep their current values.
-            NetworkInfo networkInfo = await Task.Run(() => connInfo.GetNetworkInfo());
+            // Settings are read before the interface check, then changed in a copy so unchanged
+            // fields keep their current values and the device's own settings stay as they are
+            // until they are compared with the new ones.
+            NetworkInfo current = await Task.Run(() => connInfo.GetNetworkInfo());
 
             if (!connInfo.HasNetworkInterface)
             {
                 // 403 is returned for devices that have no network interface.
                 return StatusCode(403);
             }
+            NetworkInfo networkInfo = new NetworkInfo { IpAssignment = current.IpAssignment, IpAddress = current.IpAddress, SubnetMask = current.SubnetMask, GatewayAddress = current.GatewayAddress, MacAddress = current.MacAddress };
 
             // Static addressing needs all three addresses to parse; any failure throws before
             // anything is sent.

@@ -13,6 +13,12 @@ namespace ObvaRo.GalroRix.Connection
 		public List<byte> InMessage
 		{ get; } = new List<byte>();
 
+		/// <summary>
+		/// Bytes received after the end of the message in hand; they begin the next message.
+		/// </summary>
+		public byte[] Pending
+		{ get; set; } = Array.Empty<byte>();
+
 		public byte[] OutMessage
 		{ get; set; }
 

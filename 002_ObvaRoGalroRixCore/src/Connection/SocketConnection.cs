@@ -76,7 +76,8 @@ namespace ObvaRo.GalroRix.Connection
 		}
 
 		/// <summary>
-		/// Sends token.OutMessage from BytesSent on, then goes back to receiving.
+		/// Sends token.OutMessage from BytesSent on, then handles what came after the message, or
+		/// goes back to receiving.
 		/// </summary>
 		protected void SetupSend(SocketAsyncEventArgs e)
 		{
@@ -96,7 +97,10 @@ namespace ObvaRo.GalroRix.Connection
 				CloseClient(e);
 				return;
 			}
-			StartReceive(e);
+			// Bytes that came after the message just answered are handled before receiving more.
+			byte[] pending = token.Pending;
+			token.Pending = Array.Empty<byte>();
+			HandleData(e, pending);
 		}
 
 		private void StartReceive(SocketAsyncEventArgs e)
@@ -137,7 +141,12 @@ namespace ObvaRo.GalroRix.Connection
 			}
 			var data = new byte[e.BytesTransferred];
 			Array.Copy(e.Buffer, e.Offset, data, 0, e.BytesTransferred);
-			if (ProcessData(data, token))
+			HandleData(e, data);
+		}
+
+		private void HandleData(SocketAsyncEventArgs e, byte[] data)
+		{
+			if (ProcessData(data, (RrHubAsyncUserToken)e.UserToken))
 			{
 				// The reply (now or from a callback) sends and then receives again.
 				try
