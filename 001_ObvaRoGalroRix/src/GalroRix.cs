@@ -110,10 +110,10 @@ public class GalroRix
                 ContentRootPath = AppContext.BaseDirectory,
             };
             var builder = WebApplication.CreateBuilder(options);
-            // UseNLog routes ASP.NET Core logging through NLog after the default providers are
-            // cleared below.
-            builder.WebHost.UseKestrel().UseNLog();
+            // UseNLog routes ASP.NET Core logging through NLog once the default providers are
+            // cleared.
             builder.Logging.ClearProviders().SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace);
+            builder.WebHost.UseKestrel().UseNLog();
             // Side note, built-in logging adds these providers by default in a this order:
             //   Console, Debug, EventSource
             builder.Services.AddControllers();

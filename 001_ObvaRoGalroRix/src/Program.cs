@@ -12,7 +12,8 @@ using System.Threading.Tasks;
 namespace ObvaRo.GalroRix;
 
 /// <summary>
-/// Parses the command line into settings, starts the hub, then blocks until Ctrl-C or process exit.
+/// Parses the command line into settings, starts the hub, then blocks until Ctrl-C, process exit or
+/// the end of the web host.
 /// </summary>
 public class Program
 {
@@ -42,16 +43,15 @@ public class Program
 
     /// <summary>
     /// The handler runs inside Invoke and never returns normally because it calls Environment.Exit,
-    /// so the ProcessExit hookup after it is reached only when parsing does not run the handler
-    /// (for example help).
+    /// so the ProcessExit hookup comes before it.
     /// </summary>
     public Program(string[] args)
     {
         completionWaitHandle = new ManualResetEvent(false);
         settings = Settings.Settings.Instance;
         var rootCommand = CreateRootCommand();
-        rootCommand.Invoke(args);
         AppDomain.CurrentDomain.ProcessExit += CurrentDomainProcessExit;
+        rootCommand.Invoke(args);
     }
 
     #endregion Startup
@@ -122,11 +122,11 @@ public class Program
 
             rrHub = new GalroRix();
             // Startup blocks in app.Run, so it runs off this thread so this one can wait on the
-            // handle.
-            Task.Run(() => rrHub.Startup());
+            // handle. The web host ends on its own on SIGTERM, and then the process ends too.
+            Task.Run(() => rrHub.Startup()).ContinueWith(_ => completionWaitHandle.Set());
 
             Console.CancelKeyPress += Close;
-            // Set by Ctrl-C or process exit.
+            // Set by Ctrl-C, process exit or the end of Startup.
             completionWaitHandle.WaitOne();
             // Esnure all output has a chance to be displayed. 
             // This is because have comman line commands have Eval=true. E.g.:

@@ -206,6 +206,15 @@ namespace GalroRix.Tests
 			return $"{(int)response.StatusCode} {response.Content.ReadAsStringAsync().Result}";
 		}
 
+		/// <summary>
+		/// Sends SIGTERM, as a service manager does; true once the process has ended.
+		/// </summary>
+		public bool Terminate()
+		{
+			Process.Start("kill", process.Id.ToString()).WaitForExit();
+			return process.WaitForExit(10000);
+		}
+
 		public void Dispose()
 		{
 			Http.Dispose();

@@ -231,7 +231,7 @@ namespace ObvaRo.GalroRix.Controllers
             var result = await Task.Run(() =>
             {
                 ReturnMessage? returnMsg = null;
-                var opCompleteMutex = new ManualResetEvent(false);
+                using var opCompleteMutex = new ManualResetEvent(false);
                 // The callback is set before transmitting so an asynchronous reply cannot arrive
                 // before it is in place.
                 command.ProcessReturn = (ReturnMessage message, SocketAsyncEventArgs? args) =>
@@ -240,13 +240,15 @@ namespace ObvaRo.GalroRix.Controllers
                     opCompleteMutex.Set();
                 };
                 // A non-null return means the result was synchronous; null means waiting for the
-                // callback, which blocks a pool thread with no timeout.
-                returnMsg = rrHubController.TransmitSignal(command);
-                if (returnMsg is null)
+                // callback, which blocks a pool thread with no timeout. The callback may already
+                // have run, so a null return does not overwrite its reply.
+                var syncReturnMsg = rrHubController.TransmitSignal(command);
+                if (syncReturnMsg is null)
                 {
                     opCompleteMutex.WaitOne();
+                    return returnMsg;
                 }
-                return returnMsg;
+                return syncReturnMsg;
             });
 
             return CheckCommandIsOk(result);
@@ -288,18 +290,19 @@ namespace ObvaRo.GalroRix.Controllers
             var response = await Task.Run(() =>
             {
                 ReturnMessage? returnMsg = null;
-                var resetCompleteMutex = new ManualResetEvent(false);
+                using var resetCompleteMutex = new ManualResetEvent(false);
                 command.ProcessReturn = (ReturnMessage message, SocketAsyncEventArgs? args) =>
                 {
                     returnMsg = message;
                     resetCompleteMutex.Set();
                 };
-                returnMsg = rrHubController.HandleHardwareQuery(command);
-                if (returnMsg is null)
+                var syncReturnMsg = rrHubController.HandleHardwareQuery(command);
+                if (syncReturnMsg is null)
                 {
                     resetCompleteMutex.WaitOne();
+                    return returnMsg;
                 }
-                return returnMsg;
+                return syncReturnMsg;
             });
             return response;
         }

@@ -19,6 +19,7 @@ namespace ObvaRo.GalroRix.Http
         public const int queueMaxSize = 500;
 
         public static MemoryLogger instance;
+        private static object instanceLock;
         private static int messageCount;
 
         private Timer queuePurgeTimer;
@@ -32,7 +33,7 @@ namespace ObvaRo.GalroRix.Http
         }
 
 
-        public static MemoryLogger Instance => instance ?? (instance = new MemoryLogger());
+        public static MemoryLogger Instance => LazyInitializer.EnsureInitialized(ref instance, ref instanceLock, () => new MemoryLogger());
 
 
         public static void Log(string timestamp, string level, string message)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.CommandLine;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Configuration;
 using NLog;
 using ObvaRo.ObvaRo4.StreamIO.IP;
@@ -142,7 +143,8 @@ public class Settings
             if (!string.IsNullOrEmpty(cfgValue))
             {
                 // Strings are taken as they are. String arrays are split on ',', ';' or ':' and
-                // trimmed, so "a.xml; b.xml" gives two files.
+                // trimmed, so "a.xml; b.xml" gives two files. The colon of a drive letter, as in
+                // "C:\data\a.xml", does not split.
                 if (settingValue.Type == typeof(string))
                 {
                     ((SettingValue<string>)settingValue).Value = cfgValue;
@@ -150,7 +152,7 @@ public class Settings
                 }
                 else if (settingValue.Type == typeof(string[]))
                 {
-                    ((SettingValue<string[]>)settingValue).Value = cfgValue.Split(',', ';', ':').Select(s => s.Trim()).ToArray();
+                    ((SettingValue<string[]>)settingValue).Value = Regex.Split(cfgValue, @"[,;]|(?<!(^|[,;:])\s*[A-Za-z]):").Select(s => s.Trim()).ToArray();
                     settingValue.Source = SettingSource.SettingsFile;
                 }
                 else if (settingValue.Type == typeof(bool))
@@ -188,7 +190,7 @@ public class Settings
                 if (rule.Targets.Any())
                 {
                     var targetName = rule.Targets.Select(t => t.Name).Aggregate((i, j) => i + ", " + j);
-                    var levels = rule.Levels.Select(l => l.ToString()).Aggregate((i, j) => i + ", " + j);
+                    var levels = string.Join(", ", rule.Levels.Select(l => l.ToString()));
                     retVals.Add(new { Target = targetName, Levels = levels });
                 }
             }
@@ -207,13 +209,13 @@ public class Settings
                 return new List<LocationInfo>();
             }
             // Only entries that pass IsLocationInfo are built here. A malformed IP address or
-            // serial number throws instead of being skipped.
+            // serial number throws instead of being skipped; network entries need no serial number.
             var retVal = dummyUnits.Where(rrInfo => LocationInfo.IsLocationInfo(IpUtils.StrToMacAddrBytes(rrInfo.MacAddress), rrInfo.RrType))
                 .Select(rrInfo => new DummyObvaRo4LocationInfo(
                     IpUtils.StrToMacAddrBytes(rrInfo.MacAddress),
                     System.Net.IPAddress.Parse(rrInfo.IpAddress),
                     rrInfo.RrType,
-                    int.Parse(rrInfo.SerialNumber),
+                    rrInfo.SerialNumber is null ? 0 : int.Parse(rrInfo.SerialNumber),
                     rrInfo.Firmware))
                 .Cast<LocationInfo>()
                 .ToList();

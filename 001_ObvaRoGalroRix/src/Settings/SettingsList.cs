@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.IO;
 using Microsoft.Extensions.Configuration;
 using System.CommandLine;
@@ -90,8 +91,8 @@ namespace ObvaRo.GalroRix.Settings
                 // An absent or empty entry keeps the default and leaves Source unchanged.
                 if (!string.IsNullOrEmpty(value))
                 {
-                    // Strings are taken as-is. String arrays are split on ',', ';' or ':' and
-                    // trimmed, so "a.xml; b.xml" gives ["a.xml", "b.xml"].
+                    // Strings are taken as-is. String arrays are split on ',', ';' or ':' (not a
+                    // drive letter's colon) and trimmed, so "a.xml; b.xml" gives ["a.xml", "b.xml"].
                     if (settingValue.Type == typeof(string))
                     {
                         ((SettingValue<string>)settingValue).Value = value;
@@ -99,7 +100,7 @@ namespace ObvaRo.GalroRix.Settings
                     }
                     else if (settingValue.Type == typeof(string[]))
                     {
-                        ((SettingValue<string[]>)settingValue).Value = value.Split(',', ';', ':').Select(s => s.Trim()).ToArray();
+                        ((SettingValue<string[]>)settingValue).Value = Regex.Split(value, @"[,;]|(?<!(^|[,;:])\s*[A-Za-z]):").Select(s => s.Trim()).ToArray();
                         settingValue.Source = SettingSource.SettingsFile;
                     }
                     else if (settingValue.Type == typeof(bool))
@@ -141,7 +142,7 @@ namespace ObvaRo.GalroRix.Settings
                     if (rule.Targets.Any())
                     {
                         var target = rule.Targets.Select(t => t.Name).Aggregate((i, j) => i + ", " + j);
-                        var level = rule.Levels.Select(l => l.ToString()).Aggregate((i, j) => i + ", " + j);
+                        var level = string.Join(", ", rule.Levels.Select(l => l.ToString()));
                         ret.Add(new {target, level});
                     }
                 }
@@ -157,7 +158,7 @@ namespace ObvaRo.GalroRix.Settings
             // are kept. Each IpAddress must parse as an IP address, or IPAddress.Parse throws.
             get
             {
-                var dummyUnits = fileConfig.GetSection("dummyUnits").Get<DummyObvaRo[]>();
+                var dummyUnits = fileConfig.GetSection("dummyUnits").Get<DummyObvaRo[]>() ?? Array.Empty<DummyObvaRo>();
                 return dummyUnits.Where(rrInfo => rrInfo.RrType == LocationInfo.ObvaRoType.UsbSerial || 
                                                                  rrInfo.RrType == LocationInfo.ObvaRoType.IpStreamv4 || 
                                                                  rrInfo.RrType == LocationInfo.ObvaRoType.Ethernet)

@@ -39,10 +39,10 @@ namespace ObvaRo.GalroRix.Controllers.Models
             else if (settingValue.Type == typeof(string[]))
             {
                 var theSetting = (SettingValue<string[]>)settingValue;
-                // Joins entries with a comma and space, e.g. "a", "b" becomes "a, b". Aggregate
-                // throws on an empty array, so an empty list fails here.
-                setting.Value = theSetting.Value.Aggregate((i, j) => i + ", " + j);
-                setting.Default = theSetting.DefaultValue.Aggregate((i, j) => i + ", " + j);
+                // Joins entries with a comma and space, e.g. "a", "b" becomes "a, b"; an empty list
+                // gives an empty string.
+                setting.Value = string.Join(", ", theSetting.Value);
+                setting.Default = string.Join(", ", theSetting.DefaultValue);
             }
             else if (settingValue.Type == typeof(bool))
             {
