@@ -13,7 +13,6 @@ using NLog.Web;
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 
 namespace ObvaRo.GalroRix;
 
@@ -217,8 +216,7 @@ public class GalroRix
     {
         var rrhVer = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
         // Minor is padded to two digits, e.g. version 2.5 gives "GalroRix (2.05)".
-        var dllStr = new StringBuilder($"GalroRix ({rrhVer.Major}.{rrhVer.Minor:D2})");
-        return dllStr.ToString();
+        return $"GalroRix ({rrhVer.Major}.{rrhVer.Minor:D2})";
     }
 
     #endregion Version info

@@ -228,7 +228,7 @@ namespace ObvaRo.GalroRix.Core
 				}
 				if(IpAddress != null)
 				{
-					return "ip = " + IpAddress?.ToString();
+					return "ip = " + IpAddress;
 				}
 				return "UNKNOWN";
 			}
@@ -271,7 +271,7 @@ namespace ObvaRo.GalroRix.Core
 			{
 				if (Outputs != null)
 				{
-					string outputs = string.Join(",", Outputs.Select(o => $"{o.PortNumber}:{o.PowerLevel}").ToArray());
+					string outputs = string.Join(",", Outputs.Select(o => $"{o.PortNumber}:{o.PowerLevel}"));
 					return $"{DatasetName}/{SignalName} on outputs {outputs}";
 				}
 				else

@@ -128,7 +128,7 @@ namespace ObvaRo.GalroRix.Core
 		{
 			RrHubAsyncUserToken userToken = (RrHubAsyncUserToken)socketAsyncEventArgs.UserToken;
 
-			string message = System.Text.Encoding.UTF8.GetString(userToken.InMessage.ToArray());
+			string message = Encoding.UTF8.GetString(userToken.InMessage.ToArray());
 			logger.Trace("Message from client at {0}: '{1}'", ((IPEndPoint)userToken.Socket.RemoteEndPoint).Address, message);
 			ReturnMessage returnMessage = ProcessMessage(message, socketAsyncEventArgs);
 			if(returnMessage != null) {
@@ -186,7 +186,7 @@ namespace ObvaRo.GalroRix.Core
 		{
 			RrHubAsyncUserToken userToken = (RrHubAsyncUserToken)socketAsyncEventArgs.UserToken;
 
-			logger.Trace($"Return to client at {((IPEndPoint)userToken.Socket.RemoteEndPoint).Address}: {returnMessage.ToString()}");
+			logger.Trace($"Return to client at {((IPEndPoint)userToken.Socket.RemoteEndPoint).Address}: {returnMessage}");
 			userToken.InMessage.Clear();
 			userToken.BytesSent = 0;
 			userToken.OutMessage = Encoding.UTF8.GetBytes(returnMessage.Message);

@@ -99,7 +99,7 @@ namespace ObvaRo.GalroRix.Core
 
 		}
 
-		private ObvaRo.ObvaRo3.IObvaRo3 connectedObvaro;
+		private IObvaRo3 connectedObvaro;
 
 		public ConnectionInfo(LocationInfo rrInfo, ConnectionCreationMethod creationMethod, string creationParam)
 		{
@@ -209,7 +209,7 @@ namespace ObvaRo.GalroRix.Core
 			}
 			return "";
 		}
-		public ObvaRo.ObvaRo3.IObvaRo3 GetObvaRo()
+		public IObvaRo3 GetObvaRo()
 		{
 			if(!isAllowed)
 			{
@@ -292,7 +292,7 @@ namespace ObvaRo.GalroRix.Core
 			string connStr;
 			if (!isAllowed)
 			{
-				connStr = $"BLOCKED";
+				connStr = "BLOCKED";
 			}
 			else
 			{

@@ -579,7 +579,7 @@ namespace ObvaRo.GalroRix.Core
                     rr.OutputModulatedSignal(signal);
                     return okMessage;
                 }
-                return new ReturnMessage("Unknown ObvaRo type " + rrType.ToString());
+                return new ReturnMessage("Unknown ObvaRo type " + rrType);
             }
             catch (GetObvaRoFailedException reason){
                 return RaiseError(command, reason);

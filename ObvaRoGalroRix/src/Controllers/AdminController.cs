@@ -31,8 +31,7 @@ namespace ObvaRo.GalroRix.Controllers
         public IEnumerable<MemoryLogger.LogQueueEntry> GetLogEntries()
         {
             // Newest first, at most 100. Reverse works on the array already copied under the lock.
-            var queueEntries = MemoryLogger.Instance.GetLogEntries().Reverse().Take(100);
-            return queueEntries;
+            return MemoryLogger.Instance.GetLogEntries().Reverse().Take(100);
         }
         
         [HttpGet("version")]

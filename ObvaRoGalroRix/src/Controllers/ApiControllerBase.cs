@@ -8,7 +8,7 @@ namespace ObvaRo.GalroRix.Controllers
 {
     public abstract class ApiControllerBase : ControllerBase
     {
-        private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Flattens every inner exception of aex into newline-separated messages, each optionally

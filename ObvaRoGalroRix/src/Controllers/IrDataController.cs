@@ -24,13 +24,11 @@ namespace ObvaRo.GalroRix.Controllers
         {
             // The query is deferred; signal names for each device are looked up when the response
             // is serialized.
-            var devices = signalDbService.GetDeviceNames().Select(d => new
+            return signalDbService.GetDeviceNames().Select(d => new
             {
                 Device = d,
                 Signals = signalDbService.GetSignalNamesInDevice(d)
             });
-
-            return devices;
         }
 
         [HttpGet("{dataset}")]

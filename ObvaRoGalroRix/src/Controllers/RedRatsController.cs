@@ -35,10 +35,8 @@ namespace ObvaRo.GalroRix.Controllers
             {
                 await Task.Run(rrHubController.FindRedRats);
             }
-            var redRats = rrHubController.RedRats;
             // Sorted by device name so the order stays stable between calls.
-            var result = redRats.OrderBy(r => r.LocationInfo.Name).Select(ConnectionInfoModel.ConnInfoToObj);
-            return result;
+            return rrHubController.RedRats.OrderBy(r => r.LocationInfo.Name).Select(ConnectionInfoModel.ConnInfoToObj);
         }
 
         [HttpGet("{id}")]
@@ -47,9 +45,7 @@ namespace ObvaRo.GalroRix.Controllers
             CheckObvaRoId(id);
             var command = CreateCommandFromId(id);
 
-            ConnectionInfo connInfo = GetConnInfoOrThrow(command);
-            var result = ConnectionInfoModel.ConnInfoToObj(connInfo);
-            return result;
+            return ConnectionInfoModel.ConnInfoToObj(GetConnInfoOrThrow(command));
         }
 
         [HttpGet("{id}/firmwareversion")]
@@ -87,8 +83,7 @@ namespace ObvaRo.GalroRix.Controllers
 
             ConnectionInfo connInfo = GetConnInfoOrThrow(command);
 
-            var result = await Task.Run(() => NetworkInfoModel.NetworkInfoToObj(connInfo.GetNetworkInfo()));
-            return result;
+            return await Task.Run(() => NetworkInfoModel.NetworkInfoToObj(connInfo.GetNetworkInfo()));
         }
 
         [HttpPut("{id}/network")]
@@ -211,7 +206,7 @@ namespace ObvaRo.GalroRix.Controllers
         public async Task<IActionResult> SendAsync(string id, string outputs, [FromForm] IrDataModel signalData)
         {
             CheckObvaRoId(id);
-            var outputPorts = ObvaRo.GalroRix.Core.CommandSource.ParseOutputs(outputs);
+            var outputPorts = CommandSource.ParseOutputs(outputs);
             Command command = CreateCommandFromId(id);
 
             GetConnInfoOrThrow(command);
@@ -287,7 +282,7 @@ namespace ObvaRo.GalroRix.Controllers
             command.HardwareQuery = "reset nic";
             // Same wait pattern as sending: use the direct reply, or block until the callback
             // gives one.
-            var response = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 ReturnMessage? returnMsg = null;
                 using var resetCompleteMutex = new ManualResetEvent(false);
@@ -304,7 +299,6 @@ namespace ObvaRo.GalroRix.Controllers
                 }
                 return syncReturnMsg;
             });
-            return response;
         }
 
         private void CheckObvaRoId(string id)

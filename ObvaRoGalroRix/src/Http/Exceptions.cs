@@ -30,7 +30,7 @@ public class BadRequestException : Exception {
 /// </summary>
 public class ExceptionHandler
 {
-    private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
+    private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
     private readonly RequestDelegate next;
 

@@ -22,7 +22,7 @@ namespace ObvaRo.GalroRix.Http
     /// </summary>
     public class HttpController
     {
-        private static readonly NLog.Logger logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         // Set from configure, after startup
         private IServerAddressesFeature serverAddressesFeature;

@@ -5,8 +5,8 @@ using System.Text.Json.Serialization;
 namespace ObvaRo.GalroRix.Controllers.Models
 {    
     /// <summary>
-    /// Carries one infrared signal request from a client; the shown code sets no defaults, so
-    /// numeric fields start at zero.
+    /// Carries one infrared signal request from a client; no defaults are set, so numeric fields
+    /// start at zero.
     /// </summary>
     public class IrDataModel
     {

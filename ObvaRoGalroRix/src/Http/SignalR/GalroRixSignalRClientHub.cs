@@ -22,7 +22,7 @@ namespace ObvaRo.GalroRix.Http.SignalR
         public override async Task OnDisconnectedAsync(Exception? ex)
         {
             // The exception is null on a clean disconnect, so the message part is then empty.
-            log.Info($"Disconnected from web UI: " + ex?.Message);
+            log.Info("Disconnected from web UI: " + ex?.Message);
             await base.OnDisconnectedAsync(ex);
         }
     }
