@@ -650,7 +650,7 @@ namespace ObvaRo.GalroRix.Core
                     return RaiseError("Failed to find ObvaRo with " + command.ObvaRoId);
 
                 case GetObvaRoFailedException.ReasonEnum.ConnectionFailed:
-                    if(gex.InnerException is SocketException se && se.ErrorCode == 10061){
+                    if(gex.InnerException is SocketException se && se.ErrorCode == (int)SocketError.ConnectionRefused){
                         return RaiseError("Connection refused by ObvaRo " + command.ObvaRoId + ". Is another app using it?");
                     }
                     //Leave this sync, because otherwise other threads that access the device can cause trouble.

@@ -102,7 +102,7 @@ namespace ObvaRo.GalroRix.Controllers
             if (!connInfo.HasNetworkInterface)
             {
                 // 403 is returned for devices that have no network interface.
-                return StatusCode(403);
+                return StatusCode(StatusCodes.Status403Forbidden);
             }
             NetworkInfo networkInfo = new NetworkInfo { IpAssignment = current.IpAssignment, IpAddress = current.IpAddress, SubnetMask = current.SubnetMask, GatewayAddress = current.GatewayAddress, MacAddress = current.MacAddress };
 
@@ -140,7 +140,7 @@ namespace ObvaRo.GalroRix.Controllers
             await rrHubController.SetNetworkConfigAsync(command, networkInfo);
 
             // 205 asks the client to reset its view, since the device may now be at a new address.
-            return StatusCode(205);
+            return StatusCode(StatusCodes.Status205ResetContent);
         }
 
         [HttpDelete("{id}")]
