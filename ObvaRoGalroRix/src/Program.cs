@@ -101,11 +101,11 @@ public class Program
                 var setting = settings.GetSettingValue<string[]>(Settings.Settings.SettingNameEnum.IrData);
                 // Command-line IR data files are appended to the configured ones instead of
                 // replacing them.
-                var ds = setting.Value.ToList();
-                ds.AddRange(args.IrData);
+                var irDataFiles = setting.Value.ToList();
+                irDataFiles.AddRange(args.IrData);
                 // Duplicates are dropped case-insensitively, e.g. "a.txt" and "A.TXT" keep one
                 // entry.
-                setting.Value = ds.Distinct(StringComparer.CurrentCultureIgnoreCase).ToArray();
+                setting.Value = irDataFiles.Distinct(StringComparer.CurrentCultureIgnoreCase).ToArray();
                 // Flag is OR-ed in so the configured source is kept alongside CommandLine.
                 setting.Source |= Settings.Settings.SettingSource.CommandLine;
             }

@@ -226,13 +226,13 @@ namespace ObvaRo.GalroRix.Controllers
             var result = await Task.Run(() =>
             {
                 ReturnMessage? returnMsg = null;
-                using var opCompleteMutex = new ManualResetEvent(false);
+                using var opCompleteEvent = new ManualResetEvent(false);
                 // The callback is set before transmitting so an asynchronous reply cannot arrive
                 // before it is in place.
                 command.ProcessReturn = (ReturnMessage message, SocketAsyncEventArgs? args) =>
                 {
                     returnMsg = message;
-                    opCompleteMutex.Set();
+                    opCompleteEvent.Set();
                 };
                 // A non-null return means the result was synchronous; null means waiting for the
                 // callback, which blocks a pool thread with no timeout. The callback may already
@@ -240,7 +240,7 @@ namespace ObvaRo.GalroRix.Controllers
                 var syncReturnMsg = rrHubController.TransmitSignal(command);
                 if (syncReturnMsg is null)
                 {
-                    opCompleteMutex.WaitOne();
+                    opCompleteEvent.WaitOne();
                     return returnMsg;
                 }
                 return syncReturnMsg;
@@ -285,16 +285,16 @@ namespace ObvaRo.GalroRix.Controllers
             return await Task.Run(() =>
             {
                 ReturnMessage? returnMsg = null;
-                using var resetCompleteMutex = new ManualResetEvent(false);
+                using var resetCompleteEvent = new ManualResetEvent(false);
                 command.ProcessReturn = (ReturnMessage message, SocketAsyncEventArgs? args) =>
                 {
                     returnMsg = message;
-                    resetCompleteMutex.Set();
+                    resetCompleteEvent.Set();
                 };
                 var syncReturnMsg = rrHubController.HandleHardwareQuery(command);
                 if (syncReturnMsg is null)
                 {
-                    resetCompleteMutex.WaitOne();
+                    resetCompleteEvent.WaitOne();
                     return returnMsg;
                 }
                 return syncReturnMsg;

@@ -222,9 +222,9 @@ public class Settings
             // RRPico entries are numbered from 1 in file order. The lazy Select runs once, inside
             // AddRange. A serial "12" is named "RRPico-12".
             var devNumber = 1;
-            var v2 = dummyUnits.Where(rrInfo => rrInfo.RrType == LocationInfo.ObvaRoType.RRPico)
+            var picoUnits = dummyUnits.Where(rrInfo => rrInfo.RrType == LocationInfo.ObvaRoType.RRPico)
                 .Select(rrInfo => new DummyObvaRoPicoLocationInfo(int.Parse(rrInfo.SerialNumber), devNumber++, "RRPico-" + rrInfo.SerialNumber, rrInfo.Firmware)).Cast<LocationInfo>();
-            retVal.AddRange(v2);
+            retVal.AddRange(picoUnits);
             return retVal;
         }
     }

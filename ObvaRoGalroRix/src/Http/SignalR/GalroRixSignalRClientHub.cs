@@ -11,18 +11,18 @@ namespace ObvaRo.GalroRix.Http.SignalR
     /// </summary>
     public class GalroRixSignalRClientHub : Hub<IGalroRixSignalRClient>
     {
-        private static readonly Logger log = LogManager.GetCurrentClassLogger();
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         public override async Task OnConnectedAsync()
         {
-            log.Info("Have signalR connection to web UI.");
+            logger.Info("Have signalR connection to web UI.");
             await base.OnConnectedAsync();
         }
 
         public override async Task OnDisconnectedAsync(Exception? ex)
         {
             // The exception is null on a clean disconnect, so the message part is then empty.
-            log.Info("Disconnected from web UI: " + ex?.Message);
+            logger.Info("Disconnected from web UI: " + ex?.Message);
             await base.OnDisconnectedAsync(ex);
         }
     }
